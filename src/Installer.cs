@@ -29,9 +29,6 @@ internal static class Installer
     private const string DriverInstaller = "install-interception.exe";
     private const string DriverMarker = "driver-installed-by-lanrenor.txt";
     private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + ServiceName;
-    // sc.exe exit codes: the service exists already, or is running already.
-    private const int ServiceExists = 1073;
-    private const int ServiceRunning = 1056;
 
     public static string DefaultInstallDir => Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles") ?? "", FolderName);
 
@@ -64,9 +61,11 @@ internal static class Installer
 
         var dir = options.InstallDir;
         var agent = Path.Combine(dir, AgentExe);
-        if (InstalledVersion(dir) != null)
+        // An existing service means an update: it is stopped before its files are replaced.
+        bool update = RunTool("sc.exe", "query " + ServiceName, _ => { }) == 0;
+        if (update)
         {
-            Step(15, "Stopping the running agent", "Updating the agent in " + dir);
+            Step(15, "Stopping the running agent", "Updating the agent service " + ServiceName);
             RunTool("sc.exe", "stop " + ServiceName, Log);
         }
 
@@ -98,14 +97,12 @@ internal static class Installer
 
         Step(75, "Registering the agent service", $"Service {ServiceName}: {agent}, starts with Windows");
         var settings = $"{ServiceName} binPath= \"\\\"{agent}\\\"\" start= auto DisplayName= \"RalvaLia Agent\"";
-        int code = RunTool("sc.exe", "create " + settings, Log);
-        if (code == ServiceExists) code = RunTool("sc.exe", "config " + settings, Log);
+        int code = RunTool("sc.exe", (update ? "config " : "create ") + settings, Log);
         if (code != 0) throw new InvalidOperationException($"The {ServiceName} service could not be registered (sc.exe exit code {code}).");
 
         Step(85, "Starting the agent", "Starting service " + ServiceName);
         code = RunTool("sc.exe", "start " + ServiceName, Log);
-        if (code != 0 && code != ServiceRunning)
-            throw new InvalidOperationException($"The {ServiceName} service could not be started (sc.exe exit code {code}).");
+        if (code != 0) throw new InvalidOperationException($"The {ServiceName} service could not be started (sc.exe exit code {code}).");
 
         bool driverWarning = false, rebootRequired = false;
         if (options.InstallDriver)

@@ -1,6 +1,8 @@
 /*
- * Stand-in for notepad.exe: shows the text file it is given in a read-only window.
+ * Stand-in for notepad.exe: shows the text file it is given in a read-only window, and records
+ * which file that was in a state file.
  */
+using System;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -10,6 +12,7 @@ internal static class Notepad
     public static int Run(string[] args)
     {
         var path = string.Join(" ", args).Trim('"');
+        File.AppendAllText(Program.StatePath("notepad.txt"), path + Environment.NewLine);
         var text = new TextBox
         {
             Multiline = true,
