@@ -71,6 +71,7 @@ public sealed class WizardTests : ScratchTest
         Assert.Contains("Copied RalvaLia.Agent.exe", wizard.Get<TextBox>("_logBox").Text);
         Assert.True(File.Exists(Path.Combine(dir, "driver-installed-by-lanrenor.txt")));
         Assert.Equal("installed", File.ReadAllText(StandIn("interception-driver.txt")));
+        Assert.Contains("RalvaLiaAgent\tstate=RUNNING\tstart=auto", File.ReadAllText(StandIn("services.txt")));
         Assert.Equal(new[] { "server=https://gateway.example", "token=4711" }, File.ReadAllLines(Path.Combine(DataDir, "server.ini")));
         Assert.Equal(UninstallScript.Text, File.ReadAllText(Path.Combine(dir, "uninstall.ps1")));
         using (var entry = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RalvaLiaAgent")!)
