@@ -850,7 +850,7 @@ sealed class WizardForm : Form
         // Created on the UI thread, so Progress captures its synchronisation context and runs this
         // callback there. That lets the callback touch controls even though Installer.Run reports
         // from a worker thread.
-        var progressSink = new Progress<InstallProgress>(value =>
+        IProgress<InstallProgress> progress = new Progress<InstallProgress>(value =>
         {
             // A negative percent marks a log-only report: the bar and status line are left alone
             // and only the detail text is used.
@@ -863,7 +863,6 @@ sealed class WizardForm : Form
             // Blank details add nothing to the log.
             if (!string.IsNullOrWhiteSpace(value.Detail)) AppendLog(value.Detail);
         });
-        IProgress<InstallProgress> progress = progressSink;
 
         try
         {
