@@ -27,7 +27,7 @@ if (-not $principal.IsInRole([Security.Principal.WindowsBuiltInRole]::Administra
 $serviceName = 'RalvaLiaAgent'
 $installDir = Join-Path $env:ProgramFiles 'LanrenorPCRepair'
 $dataDir = Join-Path $env:ProgramData 'LanrenorPCRepair'
-$target = Join-Path $env:LOCALAPPDATA 'RalvaLia2026'
+$userDataDir = Join-Path $env:LOCALAPPDATA 'RalvaLia2026'
 
 Stop-Service $serviceName -Force -ErrorAction SilentlyContinue
 & sc.exe delete $serviceName | Out-Null
@@ -49,7 +49,7 @@ if (Test-Path $driverMarker) {
 }
 
 if (Test-Path $dataDir) { Remove-Item $dataDir -Recurse -Force }
-if (Test-Path $target) { Remove-Item $target -Recurse -Force }
+if (Test-Path $userDataDir) { Remove-Item $userDataDir -Recurse -Force }
 if (Test-Path $installDir) { Remove-Item $installDir -Recurse -Force }
 Write-Host 'RalvaLia Agent removed.' -ForegroundColor Green";
 }
